@@ -203,7 +203,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
     /// sofern angegeben, den PIN für das Angebot; liefert es <c>null</c>, unterbleibt der Aufbau.
     /// </summary>
     public async Task<bool> TryConnectAsync(
-        string pin, Func<IAccessChannel, Task<string?>>? zugangFragen = null)
+        string? pin, Func<IAccessChannel, Task<string?>>? zugangFragen = null)
     {
         try
         {
