@@ -30,6 +30,7 @@ public sealed class Hostsitzung : IDisposable
     private readonly string _ordner;
     private Ersatzleitung? _leitung;
     private volatile bool _schluesselbild = true;
+    private int _bilderLaufen;
     private uint _bild, _folge;
     private (double X, double Y) _zeiger;
     private bool _gedrueckt;
@@ -65,7 +66,13 @@ public sealed class Hostsitzung : IDisposable
         }
     }
 
-    public void Schluesselbild() => _schluesselbild = true;
+    /// <summary>Das nächste Bild wird ein Schlüsselbild; die erste Anforderung startet die Bilder, denn dann ist der Betrachter bereit.</summary>
+    public void Schluesselbild()
+    {
+        _schluesselbild = true;
+        if (_leitung != null && Interlocked.Exchange(ref _bilderLaufen, 1) == 0)
+            _ = SolangeAsync(TimeSpan.FromMilliseconds(100), SendeBildAsync);
+    }
 
     /// <summary>Der Betrachter geht: nichts mehr senden. Die Leitung schließt er selbst.</summary>
     public void Beende() => _ende.Cancel();
@@ -87,7 +94,6 @@ public sealed class Hostsitzung : IDisposable
             await _leitung.SendeAsync(Rahmenart.Bestaetigung, ReadOnlyMemory<byte>.Empty, _ende.Token);
             _host.Vermerke("Netzweg steht");
             await SendeSteuerAsync(new { kind = "schutz", text = _host.Einstellungen["Schutz"] ?? "frei" });
-            _ = SolangeAsync(TimeSpan.FromMilliseconds(100), SendeBildAsync);
             _ = SolangeAsync(WebRtcVideoReceiver.PulsTakt, () => _leitung.SendeAsync(Rahmenart.Puls, ReadOnlyMemory<byte>.Empty, _ende.Token));
             // Gelesen wird, bis der Betrachter die Leitung schließt, auch nach seinem „bye“.
             while (await _leitung.LiesAsync() is { } rahmen)
@@ -157,7 +163,7 @@ public sealed class Hostsitzung : IDisposable
                 _host.Vermerke(text);
                 break;
             case "keyframe":
-                _schluesselbild = true;
+                Schluesselbild();
                 break;
             case "zeiger-an":
                 await antworte(new { kind = "zeiger", text = string.Create(CultureInfo.InvariantCulture, $"{_zeiger.X};{_zeiger.Y}") });
