@@ -98,7 +98,7 @@ public sealed class Hostsitzung : IDisposable
             // Gelesen wird, bis der Betrachter die Leitung schließt, auch nach seinem „bye“.
             while (await _leitung.LiesAsync() is { } rahmen)
             {
-                if (rahmen.Art == Rahmenart.Pruefung) await _leitung.SendeAsync(Rahmenart.Bestaetigung, ReadOnlyMemory<byte>.Empty, _ende.Token);
+                if (rahmen.Art == Rahmenart.Pruefung && !_ende.IsCancellationRequested) await _leitung.SendeAsync(Rahmenart.Bestaetigung, ReadOnlyMemory<byte>.Empty, _ende.Token);
                 else if (rahmen.Art == Rahmenart.Steuer) await SteuerungAsync(Encoding.UTF8.GetString(rahmen.Inhalt), false);
             }
         }
