@@ -29,7 +29,7 @@ public sealed class Hostsitzung : IDisposable
     private readonly CancellationTokenSource _ende = new();
     private readonly string _ordner;
     private Ersatzleitung? _leitung;
-    private volatile bool _schluesselbild = true;
+    private volatile bool _schluesselbild;
     private int _bilderLaufen;
     private uint _bild, _folge;
     private (double X, double Y) _zeiger;
