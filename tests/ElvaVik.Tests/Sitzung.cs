@@ -37,6 +37,11 @@ public class Sitzung(OffeneSitzung offen) : IClassFixture<OffeneSitzung>
         public void Report(double wert) { if (wert >= 0.2) abbruch.Cancel(); }
     }
 
+    private sealed class VollesZiel : MemoryStream
+    {
+        public override void Flush() => throw new IOException("Datenträger voll");
+    }
+
     [Fact]
     public async Task Eingaben_erreichen_den_Host()
     {
@@ -180,5 +185,6 @@ public class Sitzung(OffeneSitzung offen) : IClassFixture<OffeneSitzung>
         Assert.True((await S.Dateien.HoleAsync("abholen.bin", ziel)).ok);
         Assert.Equal(daten, ziel.ToArray());
         Assert.Equal((false, "Die Datei gibt es hier nicht."), await S.Dateien.HoleAsync("fehlt.bin", new MemoryStream()));
+        Assert.Equal((false, "Schreiben fehlgeschlagen: Datenträger voll"), await S.Dateien.HoleAsync("abholen.bin", new VollesZiel()));
     }
 }

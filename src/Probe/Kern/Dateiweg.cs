@@ -323,7 +323,12 @@ public sealed class Dateiweg
 
         public void Ende()
         {
-            _ziel.Flush();
+            try { _ziel.Flush(); }
+            catch (IOException ex)
+            {
+                Scheitere("Schreiben fehlgeschlagen: " + ex.Message);
+                return;
+            }
             // With no announced size (0), any length counts as complete; otherwise the byte count
             // must match exactly.
             Fertig.TrySetResult(_groesse <= 0 || _empfangen == _groesse
