@@ -66,7 +66,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
 
     /// <summary>Summe der empfangenen Nutzlast-Bytes für den Empfangsbericht.</summary>
     private long _receivedBytes;
-    private System.Threading.CancellationTokenSource? _reportLoop;
+    private CancellationTokenSource? _reportLoop;
 
     /// <summary>Zeitpunkt der zuletzt eingetroffenen Nutzlast – Grundlage der Abriss-Erkennung.</summary>
     private long _letzteNutzlastTick = Environment.TickCount64;
@@ -92,7 +92,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
     {
         // Ab hier gilt die Pulsüberwachung.
         Interlocked.Exchange(ref _letzteNutzlastTick, Environment.TickCount64);
-        _reportLoop = new System.Threading.CancellationTokenSource();
+        _reportLoop = new CancellationTokenSource();
         var ct = _reportLoop.Token;
         _ = Task.Run(async () =>
         {
@@ -231,7 +231,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
                         var c = JsonSerializer.Deserialize<IceCandidate>(payload);
                         // Candidates arriving before _receiver exists are dropped, not buffered.
                         if (c is not null && (!TunnelwegeMeiden || !c.Candidate.Contains(TunnelMerkmal, StringComparison.Ordinal)) &&
-                            !ElvaVik.Transport.WebRtc.Netzwegfilter.IstAussichtslos(c.Candidate))
+                            !Netzwegfilter.IstAussichtslos(c.Candidate))
                             _receiver?.AddIceCandidate(c);
                         break;
                     case "denied":
@@ -328,7 +328,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
             var angebot = await angebotEntsteht;
 
             // Das Angebot führt den PIN und den eigenen ICE-Vorrat.
-            var angebotsziel = System.Text.Json.JsonSerializer.Serialize(
+            var angebotsziel = JsonSerializer.Serialize(
                 new { Sdp = angebot.Sdp, Pin = zugangsPin, IceServer = _eigeneIceServer, NurRelay });
             if (!await _signaling.InvokeAsync<bool>("SignalToHost", _hostId, "offer", angebotsziel))
             {
@@ -360,7 +360,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
                 var zeilen = answer.Sdp.Split('\n');
                 // Only a=candidate lines containing the pattern are dropped. Splitting on '\n'
                 // leaves any '\r' on each line, so the join restores the original line endings.
-                var ohneTunnel = zeilen.Where(z => !z.StartsWith("a=candidate", StringComparison.Ordinal) || !z.Contains(" 10.8.0.", StringComparison.Ordinal)).ToArray();
+                var ohneTunnel = zeilen.Where(z => !z.StartsWith("a=candidate", StringComparison.Ordinal) || !z.Contains(TunnelMerkmal, StringComparison.Ordinal)).ToArray();
                 if (ohneTunnel.Length != zeilen.Length)
                     answer = answer with { Sdp = string.Join('\n', ohneTunnel) };
             }
