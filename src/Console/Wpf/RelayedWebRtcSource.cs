@@ -181,7 +181,7 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
         TimeSpan? pulsStille = null, bool kanalBelegt = false, TimeSpan? steuerStille = null)
     {
         // Ein laufender Steuerstrom hält die Verbindung.
-        if (steuerStille is { } schnell && schnell < AbrissOhnePuls)
+        if (steuerStille is { } steuer && steuer < AbrissOhnePuls)
             return false;
         // Order matters. A control stream heard within the last 1500 ms always wins. Known
         // heartbeat silence with a free channel decides on the 1500 ms thresholds. A busy channel
@@ -328,9 +328,9 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
             var angebot = await angebotEntsteht;
 
             // Das Angebot führt den PIN und den eigenen ICE-Vorrat.
-            var angebotsziel = JsonSerializer.Serialize(
+            var angebotsnachricht = JsonSerializer.Serialize(
                 new { Sdp = angebot.Sdp, Pin = zugangsPin, IceServer = _eigeneIceServer, NurRelay });
-            if (!await _signaling.InvokeAsync<bool>("SignalToHost", _hostId, "offer", angebotsziel))
+            if (!await _signaling.InvokeAsync<bool>("SignalToHost", _hostId, "offer", angebotsnachricht))
             {
                 Fehlgeschlagen(Sprachmanager.Text("T.Relay.NichtZugestellt"));
                 await DisposeAsync();
@@ -431,8 +431,8 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
         // result is at worst an empty list.
         try
         {
-            var namen = await IceListeAbrufenAsync<IceServerSetting[]>(serverUrl, token);
-            if (namen is not null && namen.Length > 0) return namen;
+            var eintraege = await IceListeAbrufenAsync<IceServerSetting[]>(serverUrl, token);
+            if (eintraege is not null && eintraege.Length > 0) return eintraege;
         }
         catch (Exception)
         {
@@ -450,12 +450,12 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
 
     private static async Task<T?> IceListeAbrufenAsync<T>(string serverUrl, string token)
     {
-        using var eintrag = new HttpRequestMessage(HttpMethod.Get, serverUrl + "/api/ice");
+        using var anfrage = new HttpRequestMessage(HttpMethod.Get, serverUrl + "/api/ice");
         // The Authorization header is only set for a non-blank token.
         if (!string.IsNullOrWhiteSpace(token))
-            eintrag.Headers.Authorization =
+            anfrage.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        using var antwort = await IceHttp.SendAsync(eintrag);
+        using var antwort = await IceHttp.SendAsync(anfrage);
         antwort.EnsureSuccessStatusCode();
         return await antwort.Content.ReadFromJsonAsync<T>();
     }
@@ -476,16 +476,16 @@ public sealed class RelayedWebRtcSource : IAsyncDisposable, IAccessChannel
             ? null : await Kontoausweisdienst.HoleAsync(hostKennung, cancellationToken);
         // The same timestamp is signed and sent as NachweisZeitpunktUtc, so both always match.
         var betrachterZeit = DateTime.UtcNow;
-        var betrachterSignvertritt = !string.IsNullOrWhiteSpace(hostKennung);
+        var betrachterSigniert = !string.IsNullOrWhiteSpace(hostKennung);
 
         Mitschreiben("→ access");
         await SendSafeAsync("access", JsonSerializer.Serialize(new
         {
             ViewerId = ViewerIdentity.Id, ViewerLabel = ViewerIdentity.Label, ViewerRueckruf = ViewerIdentity.Rueckruf,
             WantsFullSupport = fullSupport,
-            OeffentlicherSchluessel = betrachterSignvertritt ? Betrachterschluessel.OeffentlicherSchluessel : null,
-            Signatur = betrachterSignvertritt ? Betrachterschluessel.Signiere(hostKennung!, betrachterZeit) : null,
-            NachweisZeitpunktUtc = betrachterSignvertritt ? betrachterZeit : (DateTime?)null,
+            OeffentlicherSchluessel = betrachterSigniert ? Betrachterschluessel.OeffentlicherSchluessel : null,
+            Signatur = betrachterSigniert ? Betrachterschluessel.Signiere(hostKennung!, betrachterZeit) : null,
+            NachweisZeitpunktUtc = betrachterSigniert ? betrachterZeit : (DateTime?)null,
             NurZusehen = nurZusehen,
             Wiederaufnahme,
             Dazuschalten = dazuschalten,

@@ -80,14 +80,14 @@ public sealed class Dateiweg
                     }
                     break;
                 case "file-list-result":
-                    var namen = new List<Eintrag>();
+                    var eintraege = new List<Eintrag>();
                     if (w.TryGetProperty("dateien", out var fs) && fs.ValueKind == JsonValueKind.Array)
                         foreach (var f in fs.EnumerateArray())
-                            namen.Add(new Eintrag(
+                            eintraege.Add(new Eintrag(
                                 Text(f, "name"),
                                 f.TryGetProperty("size", out var s) && s.TryGetInt64(out var sz) ? sz : 0,
                                 f.TryGetProperty("modified", out var m) && m.TryGetDateTime(out var mt) ? mt : default));
-                    _liste?.TrySetResult(namen);
+                    _liste?.TrySetResult(eintraege);
                     break;
                 case "file-offer":
                     var empfang = _empfang;

@@ -82,10 +82,10 @@ public static class Desktopangebot
                 // arrive than announced.
                 fortschritt?.Report(angebot.Paket.Groesse > 0 ? Math.Min(1.0, gelesen / (double)angebot.Paket.Groesse) : 0);
             }
-                var genug = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
+                var pruefsumme = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
                 // The size must match exactly as well as the hash. Both hashes are lowercased, so
                 // upper-case hex in the announcement also matches.
-                if (gelesen != angebot.Paket.Groesse || genug != angebot.Paket.Sha256.ToLowerInvariant())
+                if (gelesen != angebot.Paket.Groesse || pruefsumme != angebot.Paket.Sha256.ToLowerInvariant())
                 {
                     // The handle is closed first so the partial file can be deleted.
                     datei.Close();
