@@ -90,14 +90,11 @@ public sealed class Dateiweg
                     _liste?.TrySetResult(eintraege);
                     break;
                 case "file-offer":
-                    var empfang = _empfang;
-                    if (empfang is not null)
-                        empfang.Angebot(Text(w, "id"),
-                            w.TryGetProperty("size", out var o) && o.TryGetInt64(out var go) ? go : 0);
+                    _empfang?.Angebot(Text(w, "id"),
+                        w.TryGetProperty("size", out var o) && o.TryGetInt64(out var go) ? go : 0);
                     break;
                 case "file-chunk-down":
-                    var laufend = _empfang;
-                    if (laufend is not null) laufend.Stueck(Text(w, "data"));
+                    _empfang?.Stueck(Text(w, "data"));
                     break;
                 case "file-end-down":
                     if (w.TryGetProperty("ok", out var gut) && gut.ValueKind == JsonValueKind.False)
